@@ -338,11 +338,10 @@ namespace MinoTec
 
         private int AbsoluteAngleDifference(int heading1, int heading2)
         {
-            // Headings arrive in 0..65535 units, where 65536 is one full turn; dividing by 180
-            // gives roughly degrees (65535/180 = 364), so the range here is about 0..364 rather
-            // than exactly 0..359.
-            heading1 /= 180;
-            heading2 /= 180;
+            // Headings arrive in 0..65535 units, where 65536 is one full turn; they are turned
+            // into whole degrees, 0..359.
+            heading1 = heading1 * 360 / 65536;
+            heading2 = heading2 * 360 / 65536;
 
             // The result is the smaller arc between the two headings; with degree values of 10 and
             // 350 the raw difference is 340, so the wrap branch below yields 10 + 10 = 20.

@@ -63,7 +63,7 @@ namespace MinoTec.Tests
         [Fact]
         public void StartWithoutSettingsLogsTheInstructionsAndEnds()
         {
-            var bot = Process.Start(new ProcessStartInfo("dotnet", typeof(InSimCode).Assembly.Location) { RedirectStandardInput = true });
+            var bot = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { typeof(InSimCode).Assembly.Location }, RedirectStandardInput = true });
 
             Assert.True(bot.WaitForExit(30000));
             string[] log = File.ReadAllLines("files/insimError.log");
@@ -76,7 +76,6 @@ namespace MinoTec.Tests
         {
             Start("Port = abc\nVolume = 3\n");
             bot.Join(1000); // the constructor may still be logging that it cannot read a key
-
 
             string log = File.ReadAllText("files/insimError.log");
             Assert.Contains("Invalid Port at settings.ini, using " + host.Port, log);

@@ -22,13 +22,18 @@ namespace LfsHost
             public bool Admin;
         }
 
+        class Player
+        {
+            public byte UCID;
+            public string Car;
+        }
+
         // UCID 0 is the host itself, which has no login name.
         readonly Dictionary<byte, Connection> connections = new Dictionary<byte, Connection>
         {
             [0] = new Connection { UName = "", PName = "Host", Admin = true }
         };
-        readonly Dictionary<byte, byte> playerUcids = new Dictionary<byte, byte>();
-        readonly Dictionary<byte, string> playerCars = new Dictionary<byte, string>();
+        readonly Dictionary<byte, Player> players = new Dictionary<byte, Player>();
         string track = "BL1";
         string layout = "";
         ushort objects;
@@ -99,19 +104,17 @@ namespace LfsHost
                         break;
                     case "player":
                         byte plid = byte.Parse(w[1]);
-                        playerUcids[plid] = byte.Parse(w[2]);
-                        playerCars[plid] = w[3];
+                        players[plid] = new Player { UCID = byte.Parse(w[2]), Car = w[3] };
                         Send(Npl(0, plid));
                         break;
                     case "spectate":
-                        playerUcids.Remove(byte.Parse(w[1]));
-                        playerCars.Remove(byte.Parse(w[1]));
+                        players.Remove(byte.Parse(w[1]));
                         Send(Packet(23, 4, 0, byte.Parse(w[1])));
                         break;
                     case "takeover":
                         byte[] toc = Packet(31, 8, 0, byte.Parse(w[1]));
-                        toc[4] = playerUcids[toc[3]];
-                        toc[5] = playerUcids[toc[3]] = byte.Parse(w[2]);
+                        toc[4] = players[toc[3]].UCID;
+                        toc[5] = players[toc[3]].UCID = byte.Parse(w[2]);
                         Send(toc);
                         break;
                     case "say":
@@ -191,7 +194,7 @@ namespace LfsHost
                         foreach (byte ucid in connections.Keys)
                             Send(Ncn(p[2], ucid));
                     else if (p[3] == 14)
-                        foreach (byte plid in playerUcids.Keys)
+                        foreach (byte plid in players.Keys)
                             Send(Npl(p[2], plid));
                     else if (p[3] == 20)
                         Send(Axi(p[2]));
@@ -226,9 +229,9 @@ namespace LfsHost
         byte[] Npl(byte reqi, byte plid)
         {
             byte[] npl = Packet(21, 76, reqi, plid);
-            npl[4] = playerUcids[plid];
-            Put(npl, 8, 24, connections[playerUcids[plid]].PName);
-            Put(npl, 40, 4, playerCars[plid]);
+            npl[4] = players[plid].UCID;
+            Put(npl, 8, 24, connections[npl[4]].PName);
+            Put(npl, 40, 4, players[plid].Car);
             return npl;
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Timers;
 
 using System.IO;
@@ -405,6 +406,11 @@ namespace MinoTec
                 // and is logged as a packet error.
                 LogTextToFile("connections", _connections[CNL.UCID].PName + " (" + _connections[CNL.UCID].UName + ") Disconnected",false);
                 _connections.Remove(CNL.UCID);
+
+                // A leaving asker's position request ends with him, so a later connection that
+                // gets the same UCID is not answered in his place.
+                if (AskedPosUCID == CNL.UCID)
+                    AskedPosition = false;
             }
             catch (System.Exception e)
             {
@@ -735,8 +741,9 @@ namespace MinoTec
                             {
                                 // Only one position request can be pending at a time because a
                                 // single UCID is stored; a second admin is refused until the next
-                                // car packet answers the first.
-                                if (AskedPosition)
+                                // car packet answers the first, unless the first asker has no car
+                                // left to answer with and his request gives way.
+                                if (AskedPosition && _players.Values.Any(p => p.UCID == AskedPosUCID))
                                 {
                                     MessageToUCID(MSO.UCID, "Someone else already wants his position, please try again.");
                                     break;
@@ -843,9 +850,9 @@ namespace MinoTec
                         int speed = Convert.ToInt32(MathHelper.SpeedToKph(Convert.ToDouble(car.Speed)));
                         int angle = AbsoluteAngleDifference(car.Direction, car.Heading);
 
-                        // The pending flag and UCID are cleared only after a matching car is
-                        // found, so the request survives MCI packets that do not include the
-                        // requester.
+                        // The pending flag and UCID are cleared after a matching car is found
+                        // (or the asker leaves), so the request survives MCI packets that do not
+                        // include the requester.
                         if (AskedPosition)
                         {
                             if (AskedPosUCID == _connection.UCID)

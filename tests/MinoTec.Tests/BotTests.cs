@@ -138,10 +138,10 @@ namespace MinoTec.Tests
             host.Command("car 1 65536 0 0 0 0");
             Assert.DoesNotContain("packetError", host.WaitFor("MTC to 4: ^1|^3 ^3X ^11 ^3Y ^10"));
 
-            host.Command("spectate 1");
             host.Command("say 4 !mypos");
-            host.Command("car 1 65536 0 0 0 0");
-            Say(3, "!mypos", "MTC to 3: ^1|^3 Someone else already wants his position, please try again.");
+            host.Command("spectate 1");
+            host.Command("say 3 !mypos");
+            Assert.DoesNotContain("Someone else", Say(3, "!version", "Current version"));
         }
 
         [Fact]
@@ -241,6 +241,10 @@ namespace MinoTec.Tests
             Start();
             host.Command("join 3 ann Ann admin");
             host.Command("player 1 3 XRT");
+            host.Command("join 4 bea Bea admin");
+            host.Command("player 2 4 FBM");
+            host.Command("say 4 !mypos");
+            host.Command("leave 4");
 
             host.Command("say 3 !mypos");
             host.Command("car 1 655360 -1310720 16384 0 16384");

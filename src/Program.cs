@@ -851,8 +851,8 @@ namespace MinoTec
                         int angle = AbsoluteAngleDifference(car.Direction, car.Heading);
 
                         // The pending flag and UCID are cleared after a matching car is found
-                        // (or the asker leaves), so the request survives MCI packets that do not
-                        // include the requester.
+                        // (the flag also when the asker leaves), so the request survives MCI
+                        // packets that do not include the requester.
                         if (AskedPosition)
                         {
                             if (AskedPosUCID == _connection.UCID)

@@ -328,7 +328,6 @@ namespace MinoTec
             aTimer.Interval = Duration;
             aTimer.Elapsed += (d,e) => ClearRCMFromUsername(Username);
             aTimer.AutoReset = false;
-            aTimer.Interval = Duration;
             aTimer.Start();
         }
 

@@ -846,7 +846,7 @@ namespace MinoTec
 
                         // Car speed is converted to km/h and rounded to a whole number for the
                         // chat readout.
-                        int speed = Convert.ToInt32(MathHelper.SpeedToKph(Convert.ToDouble(car.Speed)));
+                        int speed = Convert.ToInt32(MathHelper.SpeedToKph(car.Speed));
                         int angle = AbsoluteAngleDifference(car.Direction, car.Heading);
 
                         // The pending flag and UCID are cleared after a matching car is found
